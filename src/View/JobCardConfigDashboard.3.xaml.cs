@@ -10,13 +10,10 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using DevExpress.Xpf.Bars;
 using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Grid;
 using InventoryPlus.Clients.Helper;
 using JobCardPlugin.Data;
-using JobCardPlugin.Model;
-using JobCardPlugin.Services;
 
 namespace JobCardPlugin.View
 {

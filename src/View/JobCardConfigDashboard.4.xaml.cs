@@ -4,7 +4,6 @@
  * it to the printer the user picks and reports the outcome in the status text.
  */
 using DevExpress.Xpf.Grid;
-using Business.Data;
 using Dapper;
 using InventoryPlusPlugIn;
 using Microsoft.Win32;

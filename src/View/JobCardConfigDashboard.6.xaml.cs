@@ -13,14 +13,9 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Business.Data;
 using Business.Data.Common;
-using Business.Data.CommonModels;
 using DevExpress.Xpf.Grid;
-using InvPlus.DataProvider;
-using InventoryPlusPlugIn.Models.EnumTypes;
 using JobCardPlugin.Data;
-using JobCardPlugin.ViewModel;
 using Dapper;
 using Newtonsoft.Json;
 

@@ -3,14 +3,7 @@
  * parsing it, substituting the caller's fallback or returning null when that fails.
  */
 using DevExpress.Xpf.Grid;
-using InventoryPlus.Data.Repositories;
-using InventoryPlus.Services.Interfaces;
 using JobCardPlugin.Data;
-using JobCardPlugin.Data.Repositories;
-using JobCardPlugin.Helpers;
-using JobCardPlugin.Models;
-using JobCardPlugin.Services;
-using JobCardPlugin.ViewModels.Dashboard;
 using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json.Linq;
 using System;

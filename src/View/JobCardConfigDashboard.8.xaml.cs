@@ -15,7 +15,6 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Business.Data;
 using DevExpress.Xpf.Grid;
 using InventoryPlusPlugIn;
 using JobCardPlugin.Data;

@@ -18,11 +18,8 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using InventoryPlusPlugIn.ControlExtenders;
-using InventoryPlusPlugIn.ViewModels;
 using Newtonsoft.Json;
 using InvPlusDBProvider;
-using Business.Data;
 
 namespace JobCardPlugin.View
 {

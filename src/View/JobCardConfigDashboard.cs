@@ -3,7 +3,8 @@
  * database. LoadReminders reads up to 500 recent job card headers for the current branch and keeps
  * one card per asset. It takes the next-service details from each card's JSON notes, stores the
  * result in _allReminders, then calls ApplyReminderFilter to show it. Any exception is reported in
- * TxtStatus rather than thrown.
+ * TxtStatus rather than thrown. ApplyReminderFilter shows the rows that the reminder filter combo
+ * selects, and runs again whenever that selection changes.
  */
 using System;
 using System.Collections.Generic;
@@ -13,7 +14,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Business.Data.Common;
-using Business.Model;
 using Dapper;
 using JobCardPlugin.Data;
 using Microsoft.Win32;
@@ -116,5 +116,26 @@ namespace JobCardPlugin.View
                 TxtStatus.Text = "Could not load reminders: " + ex.Message;
             }
         }
+
+        /// <summary>
+        /// Binds GridReminders to _allReminders filtered by the tag of CmbReminderFilter's selected
+        /// item: All keeps every row, Overdue keeps rows past their date, and Upcoming keeps rows
+        /// due today or later, or with no date but a next odometer. Rows snoozed until a date after
+        /// today are hidden except under All.
+        /// </summary>
+        private void ApplyReminderFilter()
+        {
+            if (GridReminders == null) return;
+            string filter = (CmbReminderFilter?.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "All";
+            GridReminders.ItemsSource = _allReminders.Where(r =>
+            {
+                if (filter == "All") return true;
+                if (DateTime.TryParse(r.FollowUpSnoozeUntil, out DateTime snoozeUntil) && snoozeUntil.Date > DateTime.Today) return false;
+                if (filter == "Overdue") return r.DaysUntilDue < 0;
+                return r.DaysUntilDue >= 0 || (!r.DaysUntilDue.HasValue && r.NextOdometer.HasValue);
+            }).ToList();
+        }
+
+        private void CmbReminderFilter_SelectionChanged(object sender, SelectionChangedEventArgs e) => ApplyReminderFilter();
     }
 }

@@ -5,7 +5,6 @@
  * three item queries in order and keeps the first hit. Each query takes the item's rate from the
  * Item_rates row with the lowest price_Id, or 0 when there is none.
  */
-using Business.Data;
 using Dapper;
 using DevExpress.Xpf.Core;
 using JobCardPlugin;
@@ -25,15 +24,6 @@ namespace JobCardPlugin.View
     /// </summary>
     public partial class JobCardEditorWindow : ThemedWindow
     {
-        /// <summary>
-        /// When blank or pointing at a missing file, no default line is attached.
-        /// </summary>
-        private readonly string _companyDbPath;
-        private readonly JobCardConfig _config;
-        /// <summary>
-        /// Line rows shown in the grid; the default service line is appended here.
-        /// </summary>
-        private readonly ObservableCollection<JobCardEditorLineRow> _lines = new();
         /// <summary>Builds a line row for the configured service charge item, looked up in the DB.</summary>
         public static JobCardEditorLineRow ResolveDefaultServiceLine(IDbConnection conn, JobCardConfig? config)
         {

@@ -20,7 +20,6 @@ using System.Windows.Input;
 using DevExpress.Xpf.Editors;
 using DevExpress.Xpf.Core;
 using Dapper;
-using Business.Data;
 using InventoryPlusPlugIn;
 using JobCardPlugin.Data;
 using Newtonsoft.Json;

@@ -1,6 +1,8 @@
 /*
  * Records customer approval, captures signatures in a code-built dialog, times technician work
- * sessions and checks workflow status changes for the job card window. Approval stores the current
+ * sessions and checks workflow status changes for the job card window. A sealed signature is a
+ * PNG in the job's attachment folder under Signatures; the dialog shows it instead of the ink
+ * canvas when its type is chosen again. Approval stores the current
  * line total and signer in fields that are only kept once the card is saved. The timer and
  * StopActiveTimerIfRunning share _activeTimerStart: start sets it, a one-second DispatcherTimer
  * shows the elapsed time while it is set, and stop turns the span into a time-log entry and
@@ -11,14 +13,15 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using JobCardPlugin.Data;
 using DevExpress.Xpf.Core;
 using Newtonsoft.Json;
-using InventoryPlus.Common;
 using Dapper;
 using Microsoft.Win32;
 
@@ -128,6 +131,90 @@ namespace JobCardPlugin.View
             // closed.
             RefreshSignatureViewer();
             dlg.ShowDialog();
+
+            // The combo's Tag names the signature: "intake" or "delivery".
+            bool IsDeliverySelected() => string.Equals((cmbType.SelectedItem as ComboBoxItem)?.Tag?.ToString(), "delivery", StringComparison.OrdinalIgnoreCase);
+
+            // A sealed signature of the chosen type is shown as its saved image with signer and
+            // time, and only Close is offered; otherwise the empty ink canvas waits for a signature.
+            void RefreshSignatureViewer()
+            {
+                bool delivery = IsDeliverySelected();
+                string file = delivery ? _deliverySigFile : _intakeSigFile;
+                string path = string.IsNullOrWhiteSpace(file) ? null : Path.Combine(ResolveAttachmentDir(), "Signatures", file);
+                bool isSealed = path != null && File.Exists(path);
+
+                imgSealed.Source = isSealed ? LoadBitmap(File.ReadAllBytes(path)) : null;
+                if (isSealed)
+                {
+                    txtSigner.Text = delivery ? _deliverySigner : _intakeSigner;
+                    txtSealedInfo.Text = $"Sealed by {txtSigner.Text} on {(delivery ? _deliverySignedAt : _intakeSignedAt)}";
+                }
+                imgSealed.Visibility = isSealed ? Visibility.Visible : Visibility.Collapsed;
+                txtSealedInfo.Visibility = imgSealed.Visibility;
+                btnCloseDlg.Visibility = imgSealed.Visibility;
+                ink.Visibility = isSealed ? Visibility.Collapsed : Visibility.Visible;
+                btnClear.Visibility = ink.Visibility;
+                btnSaveSig.Visibility = ink.Visibility;
+                txtSigner.IsEnabled = !isSealed;
+            }
+
+            void CmbType_SelectionChanged(object s, SelectionChangedEventArgs ev)
+            {
+                ink.Strokes.Clear();
+                RefreshSignatureViewer();
+            }
+
+            // Renders the ink to a PNG in the job's attachment folder, under Signatures so the
+            // photo list does not pick it up, and records file, signer and time for the payload.
+            void BtnSaveSig_Click(object s, RoutedEventArgs ev)
+            {
+                if (string.IsNullOrWhiteSpace(_jobNo))
+                {
+                    WpfMessageBox.Show("Save the Job Card first, then capture signatures.", "Signatures", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
+                if (ink.Strokes.Count == 0)
+                {
+                    WpfMessageBox.Show("Please sign in the box before sealing.", "Signatures", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
+
+                try
+                {
+                    bool delivery = IsDeliverySelected();
+                    string dir = Path.Combine(ResolveAttachmentDir(), "Signatures");
+                    Directory.CreateDirectory(dir);
+                    string fileName = $"{JobCardFieldMap.SanitizePathSegment(_jobNo)}_{(delivery ? "delivery" : "intake")}_{DateTime.Now:yyyyMMddHHmmss}.png";
+
+                    var bitmap = new RenderTargetBitmap(Math.Max(1, (int)ink.ActualWidth), Math.Max(1, (int)ink.ActualHeight), 96, 96, PixelFormats.Pbgra32);
+                    bitmap.Render(ink);
+                    var encoder = new PngBitmapEncoder();
+                    encoder.Frames.Add(BitmapFrame.Create(bitmap));
+                    using (var stream = File.Create(Path.Combine(dir, fileName)))
+                        encoder.Save(stream);
+
+                    string signer = string.IsNullOrWhiteSpace(txtSigner.Text) ? "Customer" : txtSigner.Text.Trim();
+                    string signedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                    if (delivery)
+                    {
+                        _deliverySigFile = fileName;
+                        _deliverySigner = signer;
+                        _deliverySignedAt = signedAt;
+                    }
+                    else
+                    {
+                        _intakeSigFile = fileName;
+                        _intakeSigner = signer;
+                        _intakeSignedAt = signedAt;
+                    }
+                    RefreshSignatureViewer();
+                }
+                catch (Exception ex)
+                {
+                    WpfMessageBox.Show("Could not save signature: " + ex.Message, "Signatures", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
+            }
         }
 
         private void BtnTimerStart_Click(object sender, RoutedEventArgs e)

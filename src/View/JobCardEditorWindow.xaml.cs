@@ -11,7 +11,6 @@ using Newtonsoft.Json;
 using DevExpress.Xpf.Editors;
 using DevExpress.Xpf.Grid;
 using Dapper;
-using JobCardPlugin.View.Helpers;
 
 namespace JobCardPlugin.View
 {
