@@ -64,6 +64,7 @@ namespace JobCardPlugin.View
                     // status options are populated from it before the stage rules below use the
                     // same value.
                     string savedStage = Convert.ToString(header.fld2) ?? "Intake";
+                    _loadedStatus = savedStage;
                     PopulateStatusOptions(savedStage);
 
                     // Select Customer

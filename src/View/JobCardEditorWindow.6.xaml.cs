@@ -52,7 +52,7 @@ namespace JobCardPlugin.View
                 {
                     JobNo = string.IsNullOrWhiteSpace(_jobNo) ? "DRAFT" : _jobNo,
                     OrderDate = _orderDate,
-                    Status = (CmbStatus.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "Intake",
+                    Status = Convert.ToString(CmbStatus.SelectedValue) ?? "Intake",
                     AssetKey = TxtAssetKey.Text.Trim(),
                     CustomerName = CmbCustomer.Text,
                     TechnicianName = (CmbTechnician.SelectedItem as JobCardLookupOption)?.Name ?? string.Empty,

@@ -44,6 +44,8 @@ namespace JobCardPlugin.View
         private readonly ObservableCollection<JobCardPhotoRow> _photos = new ObservableCollection<JobCardPhotoRow>();
         private string _salesBillNo = string.Empty;
         private string _expectedUpdatedAt = string.Empty;
+        /// <summary>The stage key the job was loaded with; blank for a new job.</summary>
+        private string _loadedStatus = string.Empty;
         private List<JobCardHistoryEntry> _history = new List<JobCardHistoryEntry>();
         private string _approvedAt = string.Empty;
         private string _approvedBy = string.Empty;
