@@ -5,7 +5,8 @@
  * tray icon, and Dispose stops that tray. Path resolution runs from the Connection setter or
  * EnsureConnectionString into ExtractFilePath, and GetView calls EnsureConnectionString before it
  * builds the dashboard. Each Request method packs an Action name and its arguments into an
- * ExpandoObject and raises RaisePluginEvent for the host to act on.
+ * ExpandoObject and raises RaisePluginEvent for the host to act on. Func takes the tray's
+ * commands: it reloads the last hub page or raises an OpenHub request.
  */
 using System;
 using System.Collections.Generic;
@@ -27,6 +28,8 @@ namespace JobCardPlugin
         private string _connection;
         private byte[] _imageBytes;
         private TrayIconManager _trayManager;
+        /// <summary>The hub page GetView built last; the tray's RefreshJobs reloads it.</summary>
+        private View.JobCardConfigDashboard _hubPage;
 
         public static JobCardService Instance { get; private set; }
 
@@ -119,7 +122,7 @@ namespace JobCardPlugin
             // The path has to be resolved first because the dashboard receives it as a constructor
             // argument.
             EnsureConnectionString();
-            return new View.JobCardConfigDashboard(CompanyDbPath) { DataContext = this };
+            return _hubPage = new View.JobCardConfigDashboard(CompanyDbPath) { DataContext = this };
         }
 
         /// <summary>Resolves the company database path from the host's DBHelper when not yet known.</summary>
@@ -175,7 +178,40 @@ namespace JobCardPlugin
             return GetView();
         }
 
-        public void Func(object paramIn) { }
+        /// <summary>
+        /// Runs a command from the tray: "RefreshJobs" reloads the hub page, and "OpenHub" asks the
+        /// host to bring the plug-in's view forward. Anything else is ignored.
+        /// </summary>
+        public void Func(object paramIn)
+        {
+            string command = (paramIn as PluginCommand<string>)?.Value;
+            if (string.Equals(command, "RefreshJobs", StringComparison.OrdinalIgnoreCase))
+            {
+                RefreshHubPage();
+            }
+            else if (string.Equals(command, "OpenHub", StringComparison.OrdinalIgnoreCase))
+            {
+                dynamic p = new ExpandoObject();
+                p.Action = "OpenHub";
+
+                RaisePluginEvent?.Invoke(this, new PluginEventArgs
+                {
+                    pluginType = PluginType.JobCard,
+                    param = p
+                });
+            }
+        }
+
+        /// <summary>
+        /// The tray calls from its own thread, so the reload is queued on the page's dispatcher,
+        /// the same reload as the page's Refresh button. Kept apart from Func so that Func never
+        /// touches a WPF type itself.
+        /// </summary>
+        private void RefreshHubPage()
+        {
+            var page = _hubPage;
+            page?.Dispatcher.BeginInvoke(new Action(() => page.BtnRefreshDashboard_Click(page, new System.Windows.RoutedEventArgs())));
+        }
 
         /// <summary>Asks the host to open the imported work order with the given number.</summary>
         public void RequestOpenSalesImportWorkOrder(string workOrderNo, Action onClosed = null)

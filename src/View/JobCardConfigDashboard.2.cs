@@ -33,7 +33,8 @@ namespace JobCardPlugin.View
             TrayIconManager.OpenUserManual();
         }
 
-        void BtnRefreshDashboard_Click(object sender, RoutedEventArgs e)
+        /// <summary>Internal, so JobCardService can run the same reload for the tray's RefreshJobs.</summary>
+        internal void BtnRefreshDashboard_Click(object sender, RoutedEventArgs e)
         {
             LoadDashboardJobs();
             LoadSystemUsers();

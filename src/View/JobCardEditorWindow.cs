@@ -93,14 +93,6 @@ namespace JobCardPlugin.View
             // displays 90.
             TxtWarrantyDays.Text = (_config.DefaultWarrantyDays > 0 ? _config.DefaultWarrantyDays : 90).ToString();
 
-            // Prefill values apply only to new jobs and are trimmed; when a job number is given
-            // they are ignored.
-            if (string.IsNullOrWhiteSpace(_jobNo))
-            {
-                if (!string.IsNullOrWhiteSpace(prefillAssetKey)) TxtAssetKey.Text = prefillAssetKey.Trim();
-                if (!string.IsNullOrWhiteSpace(prefillCustomerName)) CmbCustomer.Text = prefillCustomerName.Trim();
-            }
-
             // Stops any running work timer so it does not keep ticking after the window is gone.
             Closed += (_, __) =>
             {
@@ -113,6 +105,14 @@ namespace JobCardPlugin.View
             CmbServicePackage.ItemsSource = _config.ServicePackages ?? new List<JobCardServicePackage>();
 
             LoadMasters();
+            // Prefill values apply only to new jobs and are trimmed; when a job number is given
+            // they are ignored. They follow LoadMasters, whose default customer selection would
+            // otherwise replace the prefilled name.
+            if (string.IsNullOrWhiteSpace(_jobNo))
+            {
+                if (!string.IsNullOrWhiteSpace(prefillAssetKey)) TxtAssetKey.Text = prefillAssetKey.Trim();
+                if (!string.IsNullOrWhiteSpace(prefillCustomerName)) CmbCustomer.Text = prefillCustomerName.Trim();
+            }
             // Runs before LoadExistingJob, so the custom field and checklist rows already exist
             // when a saved job is loaded.
             InitializeConfigFields();
