@@ -52,7 +52,7 @@ namespace JobCardPlugin.View
                 {
                     JobNo = string.IsNullOrWhiteSpace(_jobNo) ? "DRAFT" : _jobNo,
                     OrderDate = _orderDate,
-                    Status = Convert.ToString(CmbStatus.SelectedValue) ?? "Intake",
+                    Status = CmbStatus.SelectedValue?.ToString() ?? "Intake",
                     AssetKey = TxtAssetKey.Text.Trim(),
                     CustomerName = CmbCustomer.Text,
                     TechnicianName = (CmbTechnician.SelectedItem as JobCardLookupOption)?.Name ?? string.Empty,

@@ -43,7 +43,7 @@ namespace JobCardPlugin.View
                 return;
             }
 
-            string status = Convert.ToString(CmbStatus.SelectedValue) ?? string.Empty;
+            string status = Convert.ToString(CmbStatus.SelectedValue);
             var targetStage = JobCardFieldMap.ResolveStage(status, _config.WorkflowStages);
             var loadedStage = JobCardFieldMap.ResolveStage(_loadedStatus, _config.WorkflowStages);
             if (!JobCardFieldMap.CanTransition(_loadedStatus, status, _config.WorkflowStages))
