@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using Newtonsoft.Json;
 
 namespace JobCardPlugin.Data
 {
@@ -140,8 +141,10 @@ namespace JobCardPlugin.Data
         public List<JobCardCustomField> CustomFields { get; set; } = new List<JobCardCustomField>();
         public List<JobCardChecklistItem> ChecklistItems { get; set; } = new List<JobCardChecklistItem>();
         /// <summary>
-        /// A new config starts with three bays rather than an empty list.
+        /// A new config starts with three bays rather than an empty list; a loaded list replaces
+        /// them instead of being appended to them.
         /// </summary>
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<string> Bays { get; set; } = new List<string> { "Bay 1", "Bay 2", "Bay 3" };
         public List<JobCardServicePackage> ServicePackages { get; set; } = new List<JobCardServicePackage>();
         public List<string> SubletVendors { get; set; } = new List<string>();

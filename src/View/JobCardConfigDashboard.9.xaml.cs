@@ -91,8 +91,11 @@ namespace JobCardPlugin.View
                 _config = package.Settings;
                 _config.UserRoles = roles;
 
-                // Only the editor changes here; persisting needs Save.
+                // Only the editor changes here; persisting needs Save. The flag keeps the preset
+                // combo's SelectionChanged from swapping in preset defaults mid-bind.
+                _isLoading = true;
                 BindConfigToUi(_config);
+                _isLoading = false;
                 TxtStatus.Text = "Settings & Presets imported into editor. Click Save Configuration to persist.";
             }
             catch (Exception ex)
@@ -154,6 +157,16 @@ namespace JobCardPlugin.View
             // is saved.
             _customFields.Remove(field);
             TxtStatus.Text = $"Removed custom field '{name}'. Click Save Configuration to persist.";
+        }
+
+        /// <summary>
+        /// Adds a text field labelled by its position, e.g. "Field 4"; its key is derived from the
+        /// label when the config is built, unless one is typed.
+        /// </summary>
+        private void BtnAddCustomField_Click(object sender, RoutedEventArgs e)
+        {
+            _customFields.Add(new JobCardCustomField { Label = $"Field {_customFields.Count + 1}" });
+            TxtStatus.Text = "Added a custom field. Click Save Configuration to persist.";
         }
 
         private void BtnSaveRoles_Click(object sender, RoutedEventArgs e)

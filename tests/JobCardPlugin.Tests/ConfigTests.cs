@@ -28,6 +28,7 @@ namespace JobCardPlugin.Tests
             Assert.Equal(2, loaded.WorkflowVersion);
             Assert.Equal(config.WorkflowStages.Select(s => s.Key), loaded.WorkflowStages.Select(s => s.Key));
             Assert.False(loaded.WorkflowStages.Single(s => s.Key == "Outsourced").Enabled);
+            Assert.Equal(config.Bays, loaded.Bays);
         }
 
         [Fact]
