@@ -149,7 +149,9 @@ WHERE ed.Branch_Id = @BranchId
                 // The customer is always overwritten, with an empty string when the estimate has
                 // none.
                 CmbCustomer.Text = Convert.ToString(selectedEstimate.Header.CustomerName) ?? string.Empty;
-                UpdateTotalsDisplay();
+                // The clear above also took the sublet charges' lines; rebuilding them refreshes the
+                // totals too.
+                SyncSubletsToLines();
                 MessageBox.Show($"Imported Estimate #{billNo} ({lines.Count} line(s)).", "Estimate Imported", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)

@@ -483,10 +483,10 @@ LIMIT 50;", new { BranchId = branchId }).ToList();
         private void TxtInsuranceAmt_TextChanged(object sender, TextChangedEventArgs e) => UpdateInsuranceSplit();
 
         /// <summary>
-        /// Splits the line total between insurer and customer. The insurer pays up to the approved
-        /// amount, and the customer pays the remainder plus the excess. Negative or unparseable
-        /// inputs count as 0. For example, total 1000, approved 800 and excess 100 give insurer 800
-        /// and customer 300.
+        /// Splits the line total between insurer and customer. The insurer pays the approved amount,
+        /// capped at the total, less the excess, which is the customer's share of the claim; the
+        /// customer pays the rest. Negative or unparseable inputs count as 0. For example, total
+        /// 1000, approved 800 and excess 100 give insurer 700 and customer 300.
         /// </summary>
         private void UpdateInsuranceSplit()
         {
@@ -495,8 +495,8 @@ LIMIT 50;", new { BranchId = branchId }).ToList();
             decimal insApproved = decimal.TryParse(TxtInsApproved?.Text, out decimal a) ? Math.Max(0, a) : 0m;
             decimal insExcess = decimal.TryParse(TxtInsExcess?.Text, out decimal x) ? Math.Max(0, x) : 0m;
 
-            decimal insurerPayable = Math.Min(total, insApproved);
-            decimal customerPayable = Math.Max(0, total - insurerPayable + insExcess);
+            decimal insurerPayable = Math.Max(0, Math.Min(total, insApproved) - insExcess);
+            decimal customerPayable = total - insurerPayable;
 
             TxtInsuranceSplit.Text = $"Insurer Payable: {insurerPayable:N2} | Customer Payable: {customerPayable:N2}";
         }

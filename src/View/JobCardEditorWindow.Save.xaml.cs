@@ -102,8 +102,8 @@ namespace JobCardPlugin.View
                         {
                             // Compared in the same normalised form that LoadExistingJob stored.
                             string storedModifiedOn = conn.ExecuteScalar<string>(
-                                "SELECT modifiedOn FROM WorkOrder_header WHERE fld1 = @Marker AND ref_no = @JobNo AND DATE(ref_dt) = DATE(@OrderDate) LIMIT 1;",
-                                new { Marker = JobCardFieldMap.JobCardMarker, JobNo = jobNo, OrderDate = orderDateText }, tx);
+                                "SELECT modifiedOn FROM WorkOrder_header WHERE fld1 = @Marker AND Branch_Id = @BranchId AND ref_no = @JobNo AND DATE(ref_dt) = DATE(@OrderDate) LIMIT 1;",
+                                new { Marker = JobCardFieldMap.JobCardMarker, BranchId = _branchId, JobNo = jobNo, OrderDate = orderDateText }, tx);
                             string current = DateTime.TryParse(storedModifiedOn, out DateTime storedAt)
                                 ? storedAt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)
                                 : string.Empty;
@@ -152,12 +152,12 @@ namespace JobCardPlugin.View
                                 VALUES (@BranchId, @LedgerType, @JobNo, @OrderDate, @Marker, @Stage, @AssetKey, @TechnicianName, @Bay, @CustomerName, @CustomerId, @CashCustId, @TechnicianId, @LocationId, @DueDate, @Advance, @Notes, @ModifiedOn, @FinishedAt, @StatusCode, @ModifiedOn);"
                             : @"UPDATE WorkOrder_header SET fld2 = @Stage, fld3 = @AssetKey, fld4 = @TechnicianName, fld5 = @Bay, particular = @CustomerName, customer_id = @CustomerId, Cash_Cust_Id = @CashCustId,
                                 assembled_by = @TechnicianId, Loc_Id = @LocationId, due_dt = @DueDate, Add_other = @Advance, notes = @Notes, wo_finish_dt = COALESCE(@FinishedAt, wo_finish_dt), status = @StatusCode, modifiedOn = @ModifiedOn
-                                WHERE fld1 = @Marker AND ref_no = @JobNo AND DATE(ref_dt) = DATE(@OrderDate);",
+                                WHERE fld1 = @Marker AND Branch_Id = @BranchId AND ref_no = @JobNo AND DATE(ref_dt) = DATE(@OrderDate);",
                             header, tx);
 
                         // The lines are replaced as a whole, in the form LoadExistingJob reads back.
-                        conn.Execute("DELETE FROM Stock_register WHERE ref_no = @JobNo AND DATE(ref_dt) = DATE(@OrderDate) AND ledger_type = @LedgerType;",
-                            new { JobNo = jobNo, OrderDate = orderDateText, LedgerType = WorkOrderLedgerType }, tx);
+                        conn.Execute("DELETE FROM Stock_register WHERE Branch_Id = @BranchId AND ref_no = @JobNo AND DATE(ref_dt) = DATE(@OrderDate) AND ledger_type = @LedgerType;",
+                            new { BranchId = _branchId, JobNo = jobNo, OrderDate = orderDateText, LedgerType = WorkOrderLedgerType }, tx);
                         conn.Execute(@"INSERT INTO Stock_register (Branch_Id, ledger_type, ref_no, ref_dt, Item_Id, fld1, qty, rate, fld2, fld3, fld4, fld5, type)
                                        VALUES (@BranchId, @LedgerType, @JobNo, @OrderDate, @ItemId, @ItemName, @Qty, @Rate, @Discount, @TaxPer, @Amount, @Supply, @Type);",
                             _lines.Select(l => new
@@ -180,19 +180,23 @@ namespace JobCardPlugin.View
                         tx.Commit();
                     }
 
+                    // The job now exists, so a failure below must not let the next Save insert it
+                    // again.
+                    string previousStatus = _loadedStatus;
+                    _jobNo = jobNo;
+                    _orderDate = orderDateText;
+                    _history = history;
+                    _expectedUpdatedAt = savedAt;
+                    _loadedStatus = status;
+
                     // The audit insert runs without the transaction, so it follows the commit.
                     if (isNew || stageChanged)
                     {
-                        JobCardStatusAuditService.RecordTransition(conn, _branchId, jobNo, orderDate, _loadedStatus, status,
+                        JobCardStatusAuditService.RecordTransition(conn, _branchId, jobNo, orderDate, previousStatus, status,
                             loadedStage?.Label, targetStage?.Label, null, user.UserId, user.UserName);
                     }
                 }
 
-                _jobNo = jobNo;
-                _orderDate = orderDateText;
-                _history = history;
-                _expectedUpdatedAt = savedAt;
-                _loadedStatus = status;
                 foreach (var photo in _photos.Where(p => p.PendingSave).ToList())
                     SavePhotoToDisk(photo);
 

@@ -141,6 +141,10 @@ namespace JobCardPlugin.View
         /// </summary>
         private void EditorTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            // Selections in the tabs' combos bubble up here too; only a tab switch counts.
+            if (e.OriginalSource != EditorTabs)
+                return;
+
             // When the user switches back to the first tab, put the cursor back into the
             // asset key field rather than leaving focus wherever it was lost from.
             if (EditorTabs.SelectedIndex == 0 && TxtAssetKey != null && TxtAssetKey.IsEnabled)
