@@ -2,9 +2,9 @@
  * Opens job cards from the hub page. New Job Card, a job row's Open and Deliver buttons and a
  * reminder's Book button all show JobCardEditorWindow modally over the page's window, with the
  * page's company database, configuration and branch; Book prefills the reminder's asset and
- * customer. When the editor reports a save, the dashboard, reports and reminders reload. A job
- * row's Generate Bill button asks the host to open its sales import and reloads the dashboard once
- * the host closes it.
+ * customer. When the editor saves or hands the job to billing, the dashboard, reports and
+ * reminders reload. A job row's Generate Bill button asks the host to open its sales import and
+ * reloads the dashboard once the host closes it.
  */
 using System;
 using System.Windows;
@@ -17,7 +17,7 @@ namespace JobCardPlugin.View
     {
         /// <summary>
         /// Shows the editor for an existing job (jobNo and orderDate) or a new one, and reloads the
-        /// page's lists when it was saved.
+        /// page's lists when it was saved or handed to sales import.
         /// </summary>
         private void OpenJobEditor(string jobNo = null, string orderDate = null, string prefillAssetKey = null, string prefillCustomerName = null)
         {
@@ -27,8 +27,9 @@ namespace JobCardPlugin.View
             {
                 Owner = Window.GetWindow(this)
             };
-            editor.ShowDialog();
-            if (!editor.SavedSuccessfully) return;
+            // The editor's Generate Bill also closes it with true, without a save, so that the
+            // row loses its Generate Bill button.
+            if (editor.ShowDialog() != true && !editor.SavedSuccessfully) return;
 
             LoadDashboardJobs();
             LoadReportsAnalytics();
