@@ -174,10 +174,10 @@ namespace JobCardPlugin.Data
                     BranchId = branchId,
                     RefType = JobCardStatusRefType,
                     FromDt = fromDate.HasValue
-                        ? fromDate.Value.ToString("yyyy-MM-dd") + " 00:00:00"
+                        ? fromDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + " 00:00:00"
                         : null,
                     ToDt = toDate.HasValue
-                        ? toDate.Value.ToString("yyyy-MM-dd") + " 23:59:59"
+                        ? toDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + " 23:59:59"
                         : null
                 }).ToList();
 
@@ -213,8 +213,9 @@ namespace JobCardPlugin.Data
                 DateTime changedAt;
                 // An empty or unparseable timestamp leaves ChangedAt at DateTime.MinValue. Such
                 // entries then sort first when ComputeStageAnalytics orders a job's history by
-                // time.
-                DateTime.TryParse(Convert.ToString(row.modifiedOn) ?? string.Empty, out changedAt);
+                // time. RecordTransition writes it in the invariant culture, so it is read back in that
+                // culture too.
+                DateTime.TryParse(Convert.ToString(row.modifiedOn) ?? string.Empty, CultureInfo.InvariantCulture, DateTimeStyles.None, out changedAt);
 
                 // Blank payload labels fall back to the resolved keys. Reason and user are empty
                 // when the row had no usable payload.

@@ -82,7 +82,7 @@ namespace JobCardPlugin.View
             try
             {
                 bool isNew = string.IsNullOrWhiteSpace(_jobNo);
-                DateTime orderDate = DateTime.TryParse(_orderDate, out DateTime parsedOrder) ? parsedOrder.Date : DateTime.Today;
+                DateTime orderDate = DateTime.TryParse(_orderDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsedOrder) ? parsedOrder.Date : DateTime.Today;
                 string orderDateText = orderDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                 string jobNo = _jobNo;
                 string savedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);

@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -78,8 +79,9 @@ namespace JobCardPlugin.View
             _config = config ?? JobCardConfigService.CreatePreset("auto");
             _branchId = branchId > 0 ? branchId : 1;
             _jobNo = existingJobNo ?? string.Empty;
-            // A blank order date becomes today's date in yyyy-MM-dd form.
-            _orderDate = string.IsNullOrWhiteSpace(existingOrderDate) ? DateTime.Today.ToString("yyyy-MM-dd") : existingOrderDate;
+            // A blank order date becomes today's date in yyyy-MM-dd form, in the invariant culture
+            // that the saved ref_dt uses.
+            _orderDate = string.IsNullOrWhiteSpace(existingOrderDate) ? DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : existingOrderDate;
 
             GridEditorLines.ItemsSource = _lines;
             GridEditorSublets.ItemsSource = _sublets;

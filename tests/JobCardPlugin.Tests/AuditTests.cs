@@ -3,6 +3,7 @@
  * Audit_Trial and reading them back for a job or a branch.
  */
 using System;
+using System.Globalization;
 using System.Linq;
 using Dapper;
 using JobCardPlugin.Data;
@@ -62,6 +63,20 @@ namespace JobCardPlugin.Tests
             Assert.Equal(new[] { "JC-1", "JC-2", "JC-3" }, JobCardStatusAuditService.LoadBranchHistory(conn, 1).Select(h => h.JobNo));
             Assert.Equal(new[] { "JC-2" }, JobCardStatusAuditService.LoadBranchHistory(conn, 1, new DateTime(2026, 3, 2), new DateTime(2026, 3, 2)).Select(h => h.JobNo));
             Assert.Equal(new[] { "JC-2", "JC-3" }, JobCardStatusAuditService.LoadBranchHistory(conn, 1, new DateTime(2026, 3, 2)).Select(h => h.JobNo));
+
+            // A machine on the Thai Buddhist calendar still asks for, and reads back, the stored days.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                var day = JobCardStatusAuditService.LoadBranchHistory(conn, 1, new DateTime(2026, 3, 2), new DateTime(2026, 3, 2));
+                Assert.Equal(new[] { "JC-2" }, day.Select(h => h.JobNo));
+                Assert.Equal(new DateTime(2026, 3, 2), day[0].ChangedAt);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
