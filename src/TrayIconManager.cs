@@ -4,8 +4,8 @@
  * single live instance under a lock and creates a new one once the previous one has been disposed.
  * Menu clicks and double-clicks arrive on the tray thread, so work that touches WPF windows is
  * queued onto the dispatcher captured at construction. The icon comes from the plug-in's embedded
- * PNG, with the standard application icon as a fallback, and Dispose hides and releases the icon,
- * the menu and the loaded image.
+ * PNG, with the standard application icon as a fallback, and Dispose has the tray thread hide and
+ * release the icon, the menu and the loaded image, then leave its message loop.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -30,6 +30,11 @@ namespace JobCardPlugin
         private NotifyIcon _notifyIcon;
         private ContextMenuStrip _contextMenu;
         private Thread _trayThread;
+        /// <summary>
+        /// The tray thread's context, set once its icon is built. The icon and the menu belong to
+        /// that thread, so Dispose releases them through it.
+        /// </summary>
+        private SynchronizationContext _trayContext;
 
         // Keep reference to loaded icon to dispose it properly
         private System.Drawing.Icon _currentCustomIcon;
@@ -49,7 +54,8 @@ namespace JobCardPlugin
 
         /// <summary>
         /// Private, so instances come only from EnsureStarted. The tray thread is a background
-        /// thread, so its endless message loop does not keep the process alive at exit.
+        /// thread, so its message loop does not keep the process alive at exit, even before
+        /// Dispose ends it.
         /// </summary>
         private TrayIconManager()
         {
@@ -67,9 +73,12 @@ namespace JobCardPlugin
             _trayThread.Start();
 
             // Dispose also runs at process exit so the icon leaves the tray. Repeated calls are
-            // harmless because of the _disposed check.
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => Dispose();
+            // harmless because of the _disposed check, and Dispose removes the handler, so a
+            // disposed instance is not kept alive until exit.
+            AppDomain.CurrentDomain.ProcessExit += OnProcessExit;
         }
+
+        private void OnProcessExit(object sender, EventArgs e) => Dispose();
 
         private static readonly object _initLock = new object();
 
@@ -94,26 +103,33 @@ namespace JobCardPlugin
             try
             {
                 // The menu and the icon are created here on the tray thread, so their events are
-                // handled by the message loop this thread runs.
-                _contextMenu = new ContextMenuStrip();
-                _contextMenu.Items.Add("Open Job Card Hub", null, (s, e) => OpenJobCardHub());
-                _contextMenu.Items.Add(new ToolStripSeparator());
-                _contextMenu.Items.Add("Refresh Dashboard", null, (s, e) =>
+                // handled by the message loop this thread runs. They are built under the lock that
+                // Dispose takes, so a Dispose that comes first leaves no icon behind, and one that
+                // comes later finds the context to release them through.
+                lock (_initLock)
                 {
-                    JobCardService.Instance?.Func(new JobCardPlugin.PluginCommand<string>("RefreshJobs"));
-                });
-                _contextMenu.Items.Add("📖 Open User Manual", null, (s, e) => OpenUserManual());
-                _notifyIcon = new NotifyIcon
-                {
-                    Text = "InventoryPlus Job Card Management",
-                    ContextMenuStrip = _contextMenu,
-                    Icon = LoadTrayIcon(),
-                    Visible = true
-                };
-                _notifyIcon.DoubleClick += (s, e) => OpenJobCardHub();
-                // Application.Run without a form pumps messages for this thread indefinitely,
-                // which keeps the icon responsive. Any failure while building the tray is
-                // swallowed and leaves no icon.
+                    if (_disposed) return;
+                    _contextMenu = new ContextMenuStrip();
+                    _contextMenu.Items.Add("Open Job Card Hub", null, (s, e) => OpenJobCardHub());
+                    _contextMenu.Items.Add(new ToolStripSeparator());
+                    _contextMenu.Items.Add("Refresh Dashboard", null, (s, e) =>
+                    {
+                        JobCardService.Instance?.Func(new JobCardPlugin.PluginCommand<string>("RefreshJobs"));
+                    });
+                    _contextMenu.Items.Add("📖 Open User Manual", null, (s, e) => OpenUserManual());
+                    _notifyIcon = new NotifyIcon
+                    {
+                        Text = "InventoryPlus Job Card Management",
+                        ContextMenuStrip = _contextMenu,
+                        Icon = LoadTrayIcon(),
+                        Visible = true
+                    };
+                    _notifyIcon.DoubleClick += (s, e) => OpenJobCardHub();
+                    _trayContext = new WindowsFormsSynchronizationContext();
+                }
+                // Application.Run without a form pumps messages for this thread until Dispose ends
+                // it with ExitThread, which keeps the icon responsive. Any failure while building
+                // the tray is swallowed and leaves no icon.
                 Application.Run();
             }
             catch { }
@@ -252,21 +268,28 @@ namespace JobCardPlugin
                 if (ReferenceEquals(Instance, this))
                     Instance = null;
             }
+            AppDomain.CurrentDomain.ProcessExit -= OnProcessExit;
 
             try
             {
-                if (_notifyIcon != null)
+                // Send runs the release on the tray thread and waits for it, so the icon is gone
+                // when Dispose returns; ExitThread then ends that thread's message loop.
+                _trayContext?.Send(_ =>
                 {
-                    // Hiding the icon before disposing takes it out of the notification area
-                    // straight away; any failure during release is swallowed.
-                    _notifyIcon.Visible = false;
-                    _notifyIcon.Dispose();
-                    _notifyIcon = null;
-                }
-                _contextMenu?.Dispose();
-                _contextMenu = null;
-                _currentCustomIcon?.Dispose();
-                _currentCustomIcon = null;
+                    if (_notifyIcon != null)
+                    {
+                        // Hiding the icon before disposing takes it out of the notification area
+                        // straight away; any failure during release is swallowed.
+                        _notifyIcon.Visible = false;
+                        _notifyIcon.Dispose();
+                        _notifyIcon = null;
+                    }
+                    _contextMenu?.Dispose();
+                    _contextMenu = null;
+                    _currentCustomIcon?.Dispose();
+                    _currentCustomIcon = null;
+                    Application.ExitThread();
+                }, null);
             }
             catch { }
         }
