@@ -64,7 +64,7 @@ namespace JobCardPlugin.View
                             decimal lineTotal = ComputeLineAmount(Convert.ToString(r.fld4), q, rt, Convert.ToString(r.fld2));
                             // A null fld1 falls back to the name "Item".
                             itemLines.Add((
-                                (string)(Convert.ToString(r.fld1) ?? "Item"),
+                                (string)(r.fld1 != null ? Convert.ToString(r.fld1) : "Item"),
                                 q,
                                 rt,
                                 gstRate,

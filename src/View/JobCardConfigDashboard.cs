@@ -68,9 +68,9 @@ namespace JobCardPlugin.View
                             {
                             }
                             string serviceDate = (string)((notesObj == null ? null : notesObj.NextServiceDate) ?? string.Empty);
-                            // A NextOdometer value that Convert.ToInt32 cannot convert throws
-                            // here, which ends the whole load in the outer catch.
-                            int? serviceKm = (notesObj == null ? null : notesObj.NextOdometer) != null ? (int?)Convert.ToInt32(notesObj.NextOdometer) : null;
+                            // A NextOdometer value that is not a whole number is left out, so one
+                            // bad card does not end the whole load.
+                            int? serviceKm = int.TryParse((string)Convert.ToString(notesObj == null ? null : notesObj.NextOdometer), out int km) ? km : (int?)null;
                             DateTime? dueDate = null;
                             {
                                 DateTime tmp;

@@ -38,9 +38,10 @@ public partial class JobCardEditorWindow : ThemedWindow
 
         CmbStatus.ItemsSource = stageOptions;
 
-        // The trimmed input is selected even if the resolved stage has a different Key.
+        // The option whose Key matches the input as above is selected by its own Key; otherwise
+        // the trimmed input is selected even if the resolved stage has a different Key.
         var selectedKey = !string.IsNullOrWhiteSpace(selectedStatus)
-            ? selectedStatus.Trim()
+            ? stageOptions.FirstOrDefault(s => string.Equals(s.Key, selectedStatus.Trim(), StringComparison.OrdinalIgnoreCase))?.Key ?? selectedStatus.Trim()
             : (stageOptions.FirstOrDefault(s => string.Equals(s.SystemRole, "Initial", StringComparison.OrdinalIgnoreCase))?.Key
                 ?? "Intake");
 

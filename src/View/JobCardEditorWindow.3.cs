@@ -71,9 +71,11 @@ namespace JobCardPlugin.View
             }
             catch (Exception ex)
             {
-                // Errors are only traced, and the banner and _returningMatch keep whatever state
-                // they had before.
+                // Errors are traced and, as with no match, hide the banner and clear the match, so
+                // an earlier asset's customer cannot be auto-filled.
                 Trace.TraceWarning("JobCardEditorWindow.CheckReturningAsset warning: " + ex.Message);
+                BorderReturningAsset.Visibility = Visibility.Collapsed;
+                _returningMatch = null;
             }
         }
 

@@ -137,7 +137,7 @@ namespace JobCardPlugin.View
                         locations.Add(new JobCardLookupOption
                         {
                             Id = Convert.ToInt64(row.Id),
-                            Name = Convert.ToString(row.name) ?? string.Format("Location {0}", row.Id)
+                            Name = row.name != null ? Convert.ToString(row.name) : string.Format("Location {0}", row.Id)
                         });
                     }
 
