@@ -516,17 +516,17 @@ namespace JobCardPlugin.Data
             // The bottleneck is the row with the highest average hours. Rows keyed Delivered or
             // Cancelled and rows with no time are skipped. Ties go to the earlier row, and when no
             // row qualifies the bottleneck fields are left unset.
-            var activeMetrics = metrics
+            var bottleneck = metrics
                 .Where(m => !string.Equals(m.StageKey, "Delivered", StringComparison.OrdinalIgnoreCase)
                          && !string.Equals(m.StageKey, "Cancelled", StringComparison.OrdinalIgnoreCase)
                          && m.AvgHours > 0d)
                 .OrderByDescending(m => m.AvgHours)
                 .FirstOrDefault();
 
-            if (activeMetrics != null)
+            if (bottleneck != null)
             {
-                result.BottleneckStageLabel = activeMetrics.StageLabel;
-                result.BottleneckAvgHours = activeMetrics.AvgHours;
+                result.BottleneckStageLabel = bottleneck.StageLabel;
+                result.BottleneckAvgHours = bottleneck.AvgHours;
             }
 
             return result;

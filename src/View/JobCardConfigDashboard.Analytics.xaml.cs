@@ -37,15 +37,15 @@ namespace JobCardPlugin.View
             var result = new JobCardAnalyticsResult();
             // Null inputs become empty lists, so the result then holds zero totals and empty
             // collections.
-            var list = headers?.ToList() ?? new List<dynamic>();
+            var headerList = headers?.ToList() ?? new List<dynamic>();
             var lineList = lines?.ToList() ?? new List<dynamic>();
 
-            var jobCardRevenue = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
+            var revenueByJob = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
             var partLines = new List<dynamic>();
-            var currentKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var headerKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var cancelledKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-            foreach (var row in list)
+            foreach (var row in headerList)
             {
                 // The key uses the opened date only to the day, so the same ref_no on two
                 // different days makes two separate jobs. An unparsable date falls back to
@@ -53,11 +53,11 @@ namespace JobCardPlugin.View
                 string refNo = Convert.ToString(row.ref_no) ?? string.Empty;
                 DateTime openedDt = ParseDynamicDate(row.ref_dt, DateTime.Today);
                 var jobKey = $"{refNo}|{openedDt:yyyy-MM-dd}";
-                currentKeys.Add(jobKey);
+                headerKeys.Add(jobKey);
 
                 // A missing status is treated as "Intake" before its role is resolved.
-                var statusN = JobCardFieldMap.ResolveSystemRole(Convert.ToString(row.fld2) ?? "Intake", stages);
-                if (string.Equals(statusN, "Cancelled", StringComparison.OrdinalIgnoreCase))
+                var role = JobCardFieldMap.ResolveSystemRole(Convert.ToString(row.fld2) ?? "Intake", stages);
+                if (string.Equals(role, "Cancelled", StringComparison.OrdinalIgnoreCase))
                     cancelledKeys.Add(jobKey);
             }
 
@@ -69,7 +69,7 @@ namespace JobCardPlugin.View
 
                 // A line whose key matches no header, or matches a cancelled job, counts toward
                 // neither revenue nor item consumption.
-                if (currentKeys.Contains(jobKey) && !cancelledKeys.Contains(jobKey))
+                if (headerKeys.Contains(jobKey) && !cancelledKeys.Contains(jobKey))
                 {
                     partLines.Add(line);
 
@@ -87,25 +87,25 @@ namespace JobCardPlugin.View
                     decimal lineRevenue = decimal.TryParse(Convert.ToString(line.fld4), NumberStyles.Any, CultureInfo.InvariantCulture, out decimal parsedAmount)
                         ? parsedAmount
                         : Math.Round(Math.Max(0m, qty * rate - discount), 2, MidpointRounding.AwayFromZero);
-                    jobCardRevenue[jobKey] = jobCardRevenue.TryGetValue(jobKey, out var existing) ? existing + lineRevenue : lineRevenue;
+                    revenueByJob[jobKey] = revenueByJob.TryGetValue(jobKey, out var existing) ? existing + lineRevenue : lineRevenue;
                 }
             }
 
             var turnaroundHours = new List<double>();
-            var jobCardMetrics = new Dictionary<string, JobCardTechProductivityRow>(StringComparer.OrdinalIgnoreCase);
+            var technicianRows = new Dictionary<string, JobCardTechProductivityRow>(StringComparer.OrdinalIgnoreCase);
 
             // This pass must follow the line pass, because it reads the per-key revenue built
             // there.
-            foreach (var row in list)
+            foreach (var row in headerList)
             {
                 string refNo = Convert.ToString(row.ref_no) ?? string.Empty;
                 DateTime jobOpened = ParseDynamicDate(row.ref_dt, DateTime.Today);
                 var jobKey = $"{refNo}|{jobOpened:yyyy-MM-dd}";
-                string statusS = Convert.ToString(row.fld2) ?? "Intake";
-                var statusN = JobCardFieldMap.ResolveSystemRole(statusS, stages);
+                string status = Convert.ToString(row.fld2) ?? "Intake";
+                var role = JobCardFieldMap.ResolveSystemRole(status, stages);
 
-                bool isDelivered = string.Equals(statusN, "Delivered", StringComparison.OrdinalIgnoreCase);
-                bool isCancelled = string.Equals(statusN, "Cancelled", StringComparison.OrdinalIgnoreCase);
+                bool isDelivered = string.Equals(role, "Delivered", StringComparison.OrdinalIgnoreCase);
+                bool isCancelled = string.Equals(role, "Cancelled", StringComparison.OrdinalIgnoreCase);
 
                 // A blank technician goes under "Unassigned". Names are trimmed, and the
                 // case-insensitive dictionary merges names that differ only in case.
@@ -116,7 +116,7 @@ namespace JobCardPlugin.View
 
                 decimal revenue = 0m;
                 // Cancelled jobs and jobs without matching lines contribute zero revenue.
-                if (!isCancelled && jobCardRevenue.TryGetValue(jobKey, out var computedRevenue))
+                if (!isCancelled && revenueByJob.TryGetValue(jobKey, out var computedRevenue))
                     revenue = computedRevenue;
 
                 decimal laborHours = 0m;
@@ -179,17 +179,17 @@ namespace JobCardPlugin.View
 
                 // Each technician gets one row, created the first time the name appears. Cancelled
                 // jobs still add to TotalJobs.
-                if (!jobCardMetrics.TryGetValue(techName, out var tRow))
+                if (!technicianRows.TryGetValue(techName, out var technicianRow))
                 {
-                    tRow = new JobCardTechProductivityRow { Technician = techName };
-                    jobCardMetrics[techName] = tRow;
+                    technicianRow = new JobCardTechProductivityRow { Technician = techName };
+                    technicianRows[techName] = technicianRow;
                 }
 
-                tRow.TotalJobs++;
-                if (isDelivered) tRow.DeliveredJobs++;
-                tRow.LaborHours += laborHours;
-                tRow.Revenue += revenue;
-                if (isWarranty) tRow.WarrantyCount++;
+                technicianRow.TotalJobs++;
+                if (isDelivered) technicianRow.DeliveredJobs++;
+                technicianRow.LaborHours += laborHours;
+                technicianRow.Revenue += revenue;
+                if (isWarranty) technicianRow.WarrantyCount++;
             }
 
             // The mean is rounded to one decimal place. The value stays 0 when no delivered job
@@ -198,7 +198,7 @@ namespace JobCardPlugin.View
                 ? Math.Round(turnaroundHours.Average(), 1)
                 : 0;
 
-            result.Technicians = jobCardMetrics.Values
+            result.Technicians = technicianRows.Values
                 .OrderByDescending(x => x.TotalJobs)
                 .ToList();
 
@@ -213,10 +213,10 @@ namespace JobCardPlugin.View
                     try { supplyFlag = Convert.ToString(l.fld5) ?? string.Empty; }
                     catch { }
                     // The customer-supplied label overrides both the labor and the part label.
-                    bool cs = string.Equals(supplyFlag, "CUST_SUPPLIED", StringComparison.OrdinalIgnoreCase);
+                    bool customerSupplied = string.Equals(supplyFlag, "CUST_SUPPLIED", StringComparison.OrdinalIgnoreCase);
                     // Type "S" is labelled Labor, and every other type is labelled Part.
-                    bool isLab = string.Equals(Convert.ToString(l.type), "S", StringComparison.OrdinalIgnoreCase);
-                    return new { Name = Convert.ToString(l.fld1) ?? string.Empty, TypeLabel = cs ? "Cust. Supplied" : (isLab ? "Labor" : "Part") };
+                    bool isLabor = string.Equals(Convert.ToString(l.type), "S", StringComparison.OrdinalIgnoreCase);
+                    return new { Name = Convert.ToString(l.fld1) ?? string.Empty, TypeLabel = customerSupplied ? "Cust. Supplied" : (isLabor ? "Labor" : "Part") };
                 })
                 .Select(g => new JobCardPartConsumptionRow
                 {

@@ -36,7 +36,7 @@ namespace JobCardPlugin.View
             {
                 // First load job details
                 string dbPath = ResolveCompanyDbPath();
-                var itemLines = new List<(string ItemName, decimal Qty, decimal Rate, decimal GstRate, decimal Amount)>();
+                var itemLines = new List<(string ItemName, decimal Qty, decimal Rate, decimal Discount, decimal Amount)>();
                 // If no database file is found, the list stays empty and a bill with no item lines
                 // is still printed.
                 if (!string.IsNullOrWhiteSpace(dbPath) && File.Exists(dbPath))
@@ -58,16 +58,15 @@ namespace JobCardPlugin.View
                             // A null qty or rate counts as zero.
                             decimal q = (decimal)(r.qty != null ? Convert.ToDecimal(r.qty) : 0M);
                             decimal rt = (decimal)(r.rate != null ? Convert.ToDecimal(r.rate) : 0M);
-                            // An unparseable fld2 gives a zero tax rate, for example "18" gives
-                            // 18.
-                            decimal gstRate = decimal.TryParse(Convert.ToString(r.fld2), NumberStyles.Any, CultureInfo.InvariantCulture, out decimal parsedGst) ? parsedGst : 0M;
+                            // fld2 holds the line discount; text that does not parse gives 0.
+                            decimal discount = decimal.TryParse(Convert.ToString(r.fld2), NumberStyles.Any, CultureInfo.InvariantCulture, out decimal parsedDiscount) ? parsedDiscount : 0M;
                             decimal lineTotal = ComputeLineAmount(Convert.ToString(r.fld4), q, rt, Convert.ToString(r.fld2));
                             // A null fld1 falls back to the name "Item".
                             itemLines.Add((
                                 (string)(r.fld1 != null ? Convert.ToString(r.fld1) : "Item"),
                                 q,
                                 rt,
-                                gstRate,
+                                discount,
                                 lineTotal
                             ));
                         }

@@ -45,9 +45,9 @@ namespace JobCardPlugin.View
                 // Headers must have ledger_type 4 and 'JOBCARD' in fld1. The stock query filters
                 // only on ledger_type 4.
                 var headers = connection.Query("SELECT ref_no, ref_dt, due_dt, wo_received_dt, wo_finish_dt, fld2, fld4, sales_bill_no, notes FROM WorkOrder_header WHERE Branch_Id = @BranchId AND ledger_type = 4 AND fld1 = 'JOBCARD';", new { BranchId = branchId }).ToList();
-                var tran = connection.Query("SELECT ref_no, ref_dt, Item_Id, fld1, qty, rate, fld2, fld4, fld5, type FROM Stock_register WHERE Branch_Id = @BranchId AND ledger_type = 4;", new { BranchId = branchId }).ToList();
+                var stockLines = connection.Query("SELECT ref_no, ref_dt, Item_Id, fld1, qty, rate, fld2, fld4, fld5, type FROM Stock_register WHERE Branch_Id = @BranchId AND ledger_type = 4;", new { BranchId = branchId }).ToList();
 
-                var analytics = ComputeAnalyticsReport(headers, tran, DateTime.Now, _config?.WorkflowStages);
+                var analytics = ComputeAnalyticsReport(headers, stockLines, DateTime.Now, _config?.WorkflowStages);
                 TxtRptRevenue.Text = analytics.TotalRevenue.ToString("N2");
                 TxtRptBilledRevenue.Text = analytics.BilledRevenue.ToString("N2");
                 TxtRptTurnaround.Text = analytics.AvgTurnaroundHours.ToString("0.0");

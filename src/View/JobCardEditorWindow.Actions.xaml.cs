@@ -48,7 +48,7 @@ namespace JobCardPlugin.View
             {
                 // In this branch _jobNo is blank, so JobNo is always "DRAFT"; an advance that does
                 // not parse as a decimal prints as 0.
-                JobCardDashRow dummyRow = new JobCardDashRow
+                JobCardDashRow draftRow = new JobCardDashRow
                 {
                     JobNo = string.IsNullOrWhiteSpace(_jobNo) ? "DRAFT" : _jobNo,
                     OrderDate = _orderDate,
@@ -68,7 +68,7 @@ namespace JobCardPlugin.View
                     .Select(l => (l.ItemName, l.Qty, l.Rate, l.Discount, l.Amount))
                     .ToList();
 
-                System.Windows.Documents.FlowDocument fd = JobCardConfigDashboard.BuildJobBillFlowDocument(dummyRow, lineData);
+                System.Windows.Documents.FlowDocument fd = JobCardConfigDashboard.BuildJobBillFlowDocument(draftRow, lineData);
                 PrintDialog pd = new PrintDialog();
                 if (pd.ShowDialog() == true)
                 {
@@ -78,7 +78,7 @@ namespace JobCardPlugin.View
                     fd.PageWidth = pd.PrintableAreaWidth;
                     fd.PagePadding = new Thickness(32);
                     fd.ColumnWidth = pd.PrintableAreaWidth - 64;
-                    pd.PrintDocument(((System.Windows.Documents.IDocumentPaginatorSource)fd).DocumentPaginator, $"JobCard_{dummyRow.JobNo}");
+                    pd.PrintDocument(((System.Windows.Documents.IDocumentPaginatorSource)fd).DocumentPaginator, $"JobCard_{draftRow.JobNo}");
                 }
             }
         }
@@ -192,15 +192,15 @@ namespace JobCardPlugin.View
 
                 string displayName = string.IsNullOrWhiteSpace(name) ? $"Customer #{headId}" : name.Trim();
                 string displayExtra = phone?.Trim() ?? string.Empty;
-                JobCardCustomerOption updatedCreditUser = new JobCardCustomerOption
+                JobCardCustomerOption creditCustomer = new JobCardCustomerOption
                 {
                     CustomerId = headId,
                     CashCustId = 0,
                     Name = displayName,
                     DisplayName = string.IsNullOrWhiteSpace(displayExtra) ? displayName : $"{displayName} ({displayExtra})"
                 };
-                customers.Add(updatedCreditUser);
-                return updatedCreditUser;
+                customers.Add(creditCustomer);
+                return creditCustomer;
             }
 
             return customers.FirstOrDefault(c => c.CustomerId == 0 && c.CashCustId == 0) ?? customers.FirstOrDefault();

@@ -71,14 +71,14 @@ namespace JobCardPlugin.View
                     long custId = header.customer_id == null ? 0 : Convert.ToInt64(header.customer_id);
                     // A null id becomes 0, and the match below requires an id above 0, so a
                     // missing id can never match a customer.
-                    long cncId = header.Cash_Cust_Id == null ? 0 : Convert.ToInt64(header.Cash_Cust_Id);
+                    long cashCustId = header.Cash_Cust_Id == null ? 0 : Convert.ToInt64(header.Cash_Cust_Id);
                     var savedCustName = Convert.ToString(header.particular) ?? string.Empty;
                     var customers = CmbCustomer.ItemsSource as List<JobCardCustomerOption>;
                     // The first customer whose cash-customer id or customer id matches wins. For
-                    // example, custId 12 with cncId 0 selects the entry whose CustomerId is 12.
+                    // example, custId 12 with cashCustId 0 selects the entry whose CustomerId is 12.
                     var matchedCustomer = customers == null
                         ? null
-                        : customers.FirstOrDefault(c => (cncId > 0 && c.CashCustId == cncId) || (custId > 0 && c.CustomerId == custId));
+                        : customers.FirstOrDefault(c => (cashCustId > 0 && c.CashCustId == cashCustId) || (custId > 0 && c.CustomerId == custId));
                     // When no entry matches, or the ItemsSource is not a
                     // List<JobCardCustomerOption>, the saved particular name is shown as free text
                     // instead.
@@ -216,7 +216,7 @@ namespace JobCardPlugin.View
                             // A notes payload that fails to parse only traces a warning. Fields
                             // assigned before the failing property keep their new values, and
                             // loading continues to the line items.
-                            System.Diagnostics.Trace.TraceWarning("JobCardEditorWindow.LoadMasters CNC load warning: " + exJson.Message);
+                            System.Diagnostics.Trace.TraceWarning("JobCardEditorWindow.LoadExistingJob notes load warning: " + exJson.Message);
                         }
                     }
 
@@ -224,12 +224,12 @@ namespace JobCardPlugin.View
                     _lines.Clear();
                     // Stock rows are matched on the same job number and order date as the header,
                     // restricted to ledger type 4.
-                    var dt = con.Query(@"
+                    var stockRows = con.Query(@"
                         SELECT Item_Id, fld1, qty, rate, fld2, fld3, fld5, type FROM Stock_register 
                         WHERE ref_no = @JobNo AND DATE(ref_dt) = DATE(@OrderDate) AND ledger_type = @LedgerType;",
                         new { JobNo = _jobNo, OrderDate = _orderDate, LedgerType = 4 });
 
-                    foreach (var line in dt)
+                    foreach (var line in stockRows)
                     {
                         // Discount (fld2) and tax percent (fld3) are parsed with the invariant
                         // culture, and any text that does not parse becomes 0.

@@ -62,16 +62,16 @@ namespace JobCardPlugin.View
                         "SELECT Head_Id, name, phone FROM Heads WHERE IFNULL(is_deleted, 0) = 0 AND Group_Id IN (19, 25, 26) ORDER BY name;"))
                     {
                         // Rows with blank names are skipped rather than shown as empty choices.
-                        var headerName = Convert.ToString(row.name) ?? string.Empty;
-                        if (string.IsNullOrWhiteSpace(headerName))
+                        var headName = Convert.ToString(row.name) ?? string.Empty;
+                        if (string.IsNullOrWhiteSpace(headName))
                             continue;
 
                         var phone = Convert.ToString(row.phone) ?? string.Empty;
                         customers.Add(new JobCardCustomerOption
                         {
                             CustomerId = Convert.ToInt64(row.Head_Id),
-                            Name = headerName.Trim(),
-                            DisplayName = string.IsNullOrWhiteSpace(phone) ? headerName.Trim() : headerName.Trim() + " (" + phone.Trim() + ")"
+                            Name = headName.Trim(),
+                            DisplayName = string.IsNullOrWhiteSpace(phone) ? headName.Trim() : headName.Trim() + " (" + phone.Trim() + ")"
                         });
                     }
 
@@ -80,19 +80,19 @@ namespace JobCardPlugin.View
                     {
                         // Customer_Master rows set CashCustId instead of CustomerId. The " [CNC]"
                         // suffix keeps them apart from Heads entries with the same name.
-                        foreach (var cvRow in conn.Query(
+                        foreach (var customerRow in conn.Query(
                             "SELECT Cust_Id, Name, Phone FROM Customer_Master ORDER BY Name;"))
                         {
-                            var cvName = Convert.ToString(cvRow.Name) ?? string.Empty;
-                            if (string.IsNullOrWhiteSpace(cvName))
+                            var customerName = Convert.ToString(customerRow.Name) ?? string.Empty;
+                            if (string.IsNullOrWhiteSpace(customerName))
                                 continue;
 
-                            var cvPhone = Convert.ToString(cvRow.Phone) ?? string.Empty;
+                            var customerPhone = Convert.ToString(customerRow.Phone) ?? string.Empty;
                             customers.Add(new JobCardCustomerOption
                             {
-                                CashCustId = Convert.ToInt64(cvRow.Cust_Id),
-                                Name = cvName.Trim(),
-                                DisplayName = string.IsNullOrWhiteSpace(cvPhone) ? cvName.Trim() + " [CNC]" : cvName.Trim() + " (" + cvPhone.Trim() + ") [CNC]"
+                                CashCustId = Convert.ToInt64(customerRow.Cust_Id),
+                                Name = customerName.Trim(),
+                                DisplayName = string.IsNullOrWhiteSpace(customerPhone) ? customerName.Trim() + " [CNC]" : customerName.Trim() + " (" + customerPhone.Trim() + ") [CNC]"
                             });
                         }
                     }

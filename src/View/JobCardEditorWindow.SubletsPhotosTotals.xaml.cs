@@ -151,13 +151,13 @@ LIMIT 50;", new { BranchId = branchId }).ToList();
 
                 activeIds.Add(sub.SubletId);
 
-                var adjustmentItemName = string.IsNullOrWhiteSpace(sub.ItemName) ? (_config?.SubletServiceItemName ?? "Outsourced / Sublet Service") : sub.ItemName.Trim();
+                var serviceItemName = string.IsNullOrWhiteSpace(sub.ItemName) ? (_config?.SubletServiceItemName ?? "Outsourced / Sublet Service") : sub.ItemName.Trim();
                 // Vendor and description are joined with ": " after dropping blank parts. For
                 // example, item "Painting", vendor "VendorA" and description "door" give the line
                 // name "Painting — VendorA: door", while a blank vendor and description leave just
                 // "Painting".
                 var notes = string.Join(": ", new[] { sub.VendorName?.Trim(), sub.Description?.Trim() }.Where(x => !string.IsNullOrWhiteSpace(x)));
-                var combinedName = string.IsNullOrWhiteSpace(notes) ? adjustmentItemName : $"{adjustmentItemName} — {notes}";
+                var combinedName = string.IsNullOrWhiteSpace(notes) ? serviceItemName : $"{serviceItemName} — {notes}";
 
                 // An existing line is updated in place rather than replaced, so it keeps its
                 // position in the grid.
@@ -413,7 +413,7 @@ LIMIT 50;", new { BranchId = branchId }).ToList();
         /// </summary>
         private string ResolveAttachmentDir()
         {
-            var repoRoot = JobCardConfigService.ResolveConfigDirectory(_companyDbPath);
+            var configDir = JobCardConfigService.ResolveConfigDirectory(_companyDbPath);
             string dirDate;
             if (DateTime.TryParse(_orderDate, out var parsedDate))
                 dirDate = parsedDate.ToString("yyyyMMdd");
@@ -421,7 +421,7 @@ LIMIT 50;", new { BranchId = branchId }).ToList();
                 dirDate = DateTime.Today.ToString("yyyyMMdd");
 
             var sanitizedJobNo = JobCardFieldMap.SanitizePathSegment(string.IsNullOrWhiteSpace(_jobNo) ? "DRAFT" : _jobNo);
-            return System.IO.Path.Combine(repoRoot, "JobCardAttachments",
+            return System.IO.Path.Combine(configDir, "JobCardAttachments",
                 _branchId.ToString(CultureInfo.InvariantCulture), dirDate + "_" + sanitizedJobNo);
         }
 
