@@ -29,7 +29,7 @@ namespace JobCardPlugin
         private byte[] _imageBytes;
         private TrayIconManager _trayManager;
         /// <summary>The hub page GetView built last; the tray's RefreshJobs reloads it.</summary>
-        private View.JobCardConfigDashboard _hubPage;
+        private JobCardConfigDashboard _hubPage;
 
         public static JobCardService Instance { get; private set; }
 
@@ -94,7 +94,6 @@ namespace JobCardPlugin
             // The static Instance always points at the most recently constructed service, and the
             // tray menu reaches the service through it.
             Instance = this;
-            Name = "Job Card Management";
             // A tray start failure is only traced, so loading the plug-in still succeeds.
             try
             {
@@ -122,7 +121,7 @@ namespace JobCardPlugin
             // The path has to be resolved first because the dashboard receives it as a constructor
             // argument.
             EnsureConnectionString();
-            return _hubPage = new View.JobCardConfigDashboard(CompanyDbPath) { DataContext = this };
+            return _hubPage = new JobCardConfigDashboard(CompanyDbPath) { DataContext = this };
         }
 
         /// <summary>Resolves the company database path from the host's DBHelper when not yet known.</summary>
@@ -294,7 +293,7 @@ namespace JobCardPlugin
             catch (Exception ex)
             {
                 // A malformed connection string is only traced, and the trimmed input carries on
-                // to the file: handling unchanged.
+                // to the file: prefix handling below.
                 System.Diagnostics.Trace.TraceWarning(
                     "JobCardService.ExtractFilePath: " + ex.Message);
             }

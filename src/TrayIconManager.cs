@@ -14,7 +14,6 @@ using Windows = System.Windows;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Reflection;
-using JobCardPlugin;
 
 /// <summary>
 /// TrayIconManager — tray integration for the InventoryPlus Job Card Management plugin.
@@ -114,7 +113,7 @@ namespace JobCardPlugin
                     _contextMenu.Items.Add(new ToolStripSeparator());
                     _contextMenu.Items.Add("Refresh Dashboard", null, (s, e) =>
                     {
-                        JobCardService.Instance?.Func(new JobCardPlugin.PluginCommand<string>("RefreshJobs"));
+                        JobCardService.Instance?.Func(new PluginCommand<string>("RefreshJobs"));
                     });
                     _contextMenu.Items.Add("📖 Open User Manual", null, (s, e) => OpenUserManual());
                     _notifyIcon = new NotifyIcon
@@ -212,7 +211,7 @@ namespace JobCardPlugin
                         mainWindow.Focus();
                     }
 
-                    JobCardService.Instance?.Func(new JobCardPlugin.PluginCommand<string>("OpenHub"));
+                    JobCardService.Instance?.Func(new PluginCommand<string>("OpenHub"));
                 }
                 catch { }
             }));

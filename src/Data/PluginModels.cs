@@ -126,10 +126,6 @@ namespace JobCardPlugin.Data
         public string ReminderTemplate { get; set; } = "Hello {Customer}, your {Asset} is due for periodic service on {DueDate}. Reply to book an appointment.";
 
         /// <summary>
-        /// Backing field for DefaultServiceCharge, starting at zero.
-        /// </summary>
-        private decimal defaultServiceCharge = default(decimal);
-        /// <summary>
         /// Zero is the starting item id, paired with a default display name.
         /// </summary>
         public long ServiceChargeItemId { get; set; } = 0;
@@ -155,9 +151,8 @@ namespace JobCardPlugin.Data
         public Dictionary<string, string> UserRoles { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
-        /// Passes straight through to the field with no range check, so negative amounts are stored
-        /// unchanged.
+        /// There is no range check, so negative amounts are stored unchanged.
         /// </summary>
-        public decimal DefaultServiceCharge { get => defaultServiceCharge; set => defaultServiceCharge = value; }
+        public decimal DefaultServiceCharge { get; set; }
     }
 }

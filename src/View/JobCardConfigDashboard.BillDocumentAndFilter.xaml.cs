@@ -111,7 +111,7 @@ namespace JobCardPlugin.View
             return doc;
         }
 
-// ── Dashboard Status Filter ────────────────────────────────────────────
+        // ── Dashboard Status Filter ────────────────────────────────────────────
 
         private bool IsClosed(string status)
         {

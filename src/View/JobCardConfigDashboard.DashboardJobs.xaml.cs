@@ -13,12 +13,11 @@ using System.IO;
 using System.Linq;
 using Dapper;
 using System.Windows.Controls;
-using System.Windows.Markup;
 using JobCardPlugin.Data;
 
 namespace JobCardPlugin.View
 {
-    public partial class JobCardConfigDashboard : Page, IComponentConnector, IStyleConnector
+    public partial class JobCardConfigDashboard : Page
     {
         private void LoadDashboardJobs()
         {

@@ -72,18 +72,14 @@ namespace JobCardPlugin.View
                             // bad card does not end the whole load.
                             int? serviceKm = int.TryParse((string)Convert.ToString(notesObj == null ? null : notesObj.NextOdometer), out int km) ? km : (int?)null;
                             DateTime? dueDate = null;
-                            {
-                                DateTime tmp;
-                                // An unparseable NextServiceDate leaves dueDate null, so
-                                // DaysUntilDue is null while NextServiceDate keeps the raw text.
-                                if (DateTime.TryParse(serviceDate, out tmp))
-                                    dueDate = tmp.Date;
-                            }
+                            // An unparseable NextServiceDate leaves dueDate null, so
+                            // DaysUntilDue is null while NextServiceDate keeps the raw text.
+                            if (DateTime.TryParse(serviceDate, out DateTime parsedDue))
+                                dueDate = parsedDue.Date;
                             DateTime orderDate;
-                            var refDt = r.ref_dt;
                             // An unparseable ref_dt falls back to today, so OrderDate and
                             // LastServiceDate both show today's date.
-                            if (!DateTime.TryParse((string)Convert.ToString(refDt), out orderDate))
+                            if (!DateTime.TryParse((string)Convert.ToString(r.ref_dt), out orderDate))
                                 orderDate = DateTime.Today;
 
                             // DaysUntilDue counts whole days from today; for example, a due date

@@ -23,11 +23,11 @@ namespace JobCardPlugin.View
 {
     public partial class JobCardConfigDashboard : Page
     {
-                /// <summary>
-                /// If the database path is blank or the file is missing, this returns without a
-                /// message, and the controls keep what they showed before.
-                /// </summary>
-                private void LoadReportsAnalytics()
+        /// <summary>
+        /// If the database path is blank or the file is missing, this returns without a
+        /// message, and the controls keep what they showed before.
+        /// </summary>
+        private void LoadReportsAnalytics()
         {
             try
             {
@@ -89,6 +89,5 @@ namespace JobCardPlugin.View
                 TxtStatus.Text = "Could not load reports: " + ex.Message;
             }
         }
-
-}
+    }
 }

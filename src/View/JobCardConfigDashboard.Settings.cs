@@ -26,7 +26,7 @@ using Newtonsoft.Json;
 
 namespace JobCardPlugin.View
 {
-    public partial class JobCardConfigDashboard : Page, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class JobCardConfigDashboard : Page
     {
         void BtnOpenUserManual_Click(object sender, RoutedEventArgs e)
         {
@@ -212,7 +212,7 @@ namespace JobCardPlugin.View
                     // when blank.
                     _userRoles = new ObservableCollection<JobCardUserRoleRow>(rows.Select(r => new JobCardUserRoleRow
                     {
-                        Id = (long)Convert.ToInt64(r.Id),
+                        Id = Convert.ToInt64(r.Id),
                         Username = Convert.ToString(r.Username) ?? string.Empty,
                         Role = string.IsNullOrWhiteSpace(Convert.ToString(r.splFld1)) ? "Technician" : Convert.ToString(r.splFld1).Trim()
                     }));
@@ -236,7 +236,7 @@ namespace JobCardPlugin.View
 
             // The "custom" tag, or an item with no string tag, leaves the current values
             // untouched.
-            if (CmbPreset.SelectedItem is ComboBoxItem item && (item.Tag as string) is string preset && preset != "custom")
+            if (CmbPreset.SelectedItem is ComboBoxItem item && item.Tag is string preset && preset != "custom")
             {
                 var fresh = JobCardConfigService.CreatePreset(preset);
                 // Preserve service packages and user roles

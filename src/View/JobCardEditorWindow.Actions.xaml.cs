@@ -210,13 +210,12 @@ namespace JobCardPlugin.View
 
         public static string GenerateNextJobNo(IDbConnection conn, IDbTransaction tx, long branchId, DateTime orderDate)
         {
-            const int ledgerType = 4;
             string prefix = $"JC-{orderDate:yy}-";
             // The LIKE filter narrows rows in SQL, and the loop below checks the prefix again and
             // parses only the suffix after it.
             IEnumerable<string> refs = conn.Query<string>(
                 "SELECT ref_no FROM WorkOrder_header WHERE Branch_Id = @BranchId AND ledger_type = @LedgerType AND fld1 = 'JOBCARD' AND ref_no LIKE @Prefix;",
-                new { BranchId = branchId, LedgerType = ledgerType, Prefix = prefix + "%" }, tx);
+                new { BranchId = branchId, LedgerType = WorkOrderLedgerType, Prefix = prefix + "%" }, tx);
             long maxSeq = 0;
             foreach (string refNo in refs ?? Enumerable.Empty<string>())
             {

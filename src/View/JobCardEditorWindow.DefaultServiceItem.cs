@@ -7,7 +7,6 @@
  */
 using Dapper;
 using DevExpress.Xpf.Core;
-using JobCardPlugin;
 using JobCardPlugin.Data;
 using System;
 using System.Collections.ObjectModel;
@@ -25,7 +24,7 @@ namespace JobCardPlugin.View
     public partial class JobCardEditorWindow : ThemedWindow
     {
         /// <summary>Builds a line row for the configured service charge item, looked up in the DB.</summary>
-        public static JobCardEditorLineRow ResolveDefaultServiceLine(IDbConnection conn, JobCardConfig? config)
+        public static JobCardEditorLineRow ResolveDefaultServiceLine(IDbConnection conn, JobCardConfig config)
         {
             // A null connection gives null, the same result as no match.
             if (conn is null)

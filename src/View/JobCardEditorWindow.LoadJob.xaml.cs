@@ -144,7 +144,7 @@ namespace JobCardPlugin.View
                             if (payload != null)
                             {
                                 TxtReportedFault.Text = payload.ReportedFault ?? string.Empty;
-                                DateTime nextSvc; if (DateTime.TryParse(payload.NextServiceDate, out nextSvc)) DpNextServiceDate.EditValue = nextSvc;
+                                if (DateTime.TryParse(payload.NextServiceDate, out var nextSvc)) DpNextServiceDate.EditValue = nextSvc;
                                 TxtNextOdometer.Text = payload.NextOdometer?.ToString() ?? string.Empty;
                                 // Unlike labor hours and the insurance amounts, warranty days are
                                 // formatted in the current culture.
@@ -223,11 +223,11 @@ namespace JobCardPlugin.View
                     // 2. Load Line Items
                     _lines.Clear();
                     // Stock rows are matched on the same job number and order date as the header,
-                    // restricted to ledger type 4.
+                    // restricted to the work-order ledger type.
                     var stockRows = con.Query(@"
                         SELECT Item_Id, fld1, qty, rate, fld2, fld3, fld5, type FROM Stock_register 
                         WHERE ref_no = @JobNo AND DATE(ref_dt) = DATE(@OrderDate) AND ledger_type = @LedgerType;",
-                        new { JobNo = _jobNo, OrderDate = _orderDate, LedgerType = 4 });
+                        new { JobNo = _jobNo, OrderDate = _orderDate, LedgerType = WorkOrderLedgerType });
 
                     foreach (var line in stockRows)
                     {

@@ -195,7 +195,7 @@ LIMIT 50;", new { BranchId = branchId }).ToList();
             foreach (var s in stale)
                 _lines.Remove(s);
 
-             UpdateTotalsDisplay();
+            UpdateTotalsDisplay();
         }
 
         /// <summary>
