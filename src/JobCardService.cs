@@ -16,7 +16,6 @@ using System.Data.Common;
 using System.Dynamic;
 using System.IO;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using InventoryPlusPlugIn;
 using JobCardPlugin.View;
 

@@ -12,7 +12,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using Windows = System.Windows;
 using System.Windows.Forms;
-using System.Drawing;
 using System.Reflection;
 
 /// <summary>

@@ -8,14 +8,11 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Collections;
 using System.ComponentModel.Composition;
 using System.Data;
 using System.Globalization;
 using System.Linq;
-using System.Windows;
 using System.Windows.Controls;
-using DevExpress.Xpf.Grid;
 using InventoryPlusPlugIn;
 using JobCardPlugin.Data;
 using Newtonsoft.Json;

@@ -15,7 +15,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using JobCardPlugin.Data;
-using DevExpress.Xpf.Core;
 
 namespace JobCardPlugin.View
 {

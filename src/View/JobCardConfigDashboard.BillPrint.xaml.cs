@@ -3,9 +3,7 @@
  * company database by job number and order date. It then builds a flow document from them, sends
  * it to the printer the user picks and reports the outcome in the status text.
  */
-using DevExpress.Xpf.Grid;
 using Dapper;
-using InventoryPlusPlugIn;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -2,12 +2,10 @@
  * These page helpers turn loosely typed values into dates by formatting each value as text and
  * parsing it, substituting the caller's fallback or returning null when that fails.
  */
-using DevExpress.Xpf.Grid;
 using JobCardPlugin.Data;
 using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json.Linq;
 using System;
-using System.Windows;
 using System.Windows.Controls;
 
 

@@ -7,13 +7,10 @@
  */
 using System;
 using System.Globalization;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using DevExpress.Xpf.Core;
-using DevExpress.Xpf.Grid;
 using InventoryPlus.Clients.Helper;
-using JobCardPlugin.Data;
 
 namespace JobCardPlugin.View
 {

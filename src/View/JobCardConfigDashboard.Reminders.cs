@@ -7,16 +7,13 @@
  * selects, and runs again whenever that selection changes.
  */
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
-using System.Windows;
 using System.Windows.Controls;
 using Business.Data.Common;
 using Dapper;
 using JobCardPlugin.Data;
-using Microsoft.Win32;
 using Newtonsoft.Json;
 
 namespace JobCardPlugin.View

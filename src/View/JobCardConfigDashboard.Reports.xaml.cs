@@ -11,13 +11,10 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
-using System.Windows;
 using System.Windows.Controls;
 using Business.Data.Common;
-using DevExpress.Xpf.Grid;
 using JobCardPlugin.Data;
 using Dapper;
-using Newtonsoft.Json;
 
 namespace JobCardPlugin.View
 {

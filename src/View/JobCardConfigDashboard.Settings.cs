@@ -11,18 +11,13 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data;
-using System.Data.Common;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using Dapper;
-using DevExpress.Xpf.Grid;
 using JobCardPlugin.Data;
-using Newtonsoft.Json;
 
 namespace JobCardPlugin.View
 {

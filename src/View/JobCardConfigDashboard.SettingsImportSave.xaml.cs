@@ -6,19 +6,16 @@
  * stages and passes it to `JobCardConfigService.Save`. Roles take a separate path, with per-user
  * UPDATEs run through the nested DB helper.
  */
-using DevExpress.Xpf.Grid;
 using JobCardPlugin.Data;
 using Dapper;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.OleDb;
 using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Newtonsoft.Json;
 using InvPlusDBProvider;
 
 namespace JobCardPlugin.View

@@ -12,18 +12,14 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data;
-using System.Data.Common;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using System.Windows.Input;
 using System.Windows.Controls;
 using Dapper;
-using DevExpress.Xpf.Core;
 using JobCardPlugin.Data;
 using Microsoft.Win32;
-using Newtonsoft.Json;
 
 namespace JobCardPlugin.View
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using DevExpress.Xpf.Grid;
 using JobCardPlugin.Data;
 
 namespace JobCardPlugin.View

@@ -17,9 +17,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Dapper;
 using DevExpress.Xpf.Core;
-using DevExpress.Xpf.Editors;
 using InvPlusDBProvider;
-using Newtonsoft.Json;
 using JobCardPlugin.Data;
 using Microsoft.Win32;
 

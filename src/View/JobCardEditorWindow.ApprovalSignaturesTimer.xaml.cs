@@ -11,7 +11,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Data.Common;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -21,7 +20,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using JobCardPlugin.Data;
 using DevExpress.Xpf.Core;
-using Newtonsoft.Json;
 using Dapper;
 using Microsoft.Win32;
 

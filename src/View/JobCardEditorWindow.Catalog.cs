@@ -5,7 +5,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Windows;
 using System.Windows.Controls;
 using Newtonsoft.Json;
 using DevExpress.Xpf.Editors;

@@ -9,12 +9,10 @@ using Dapper;
 using DevExpress.Xpf.Core;
 using JobCardPlugin.Data;
 using System;
-using System.Collections.ObjectModel;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Windows;
 
 namespace JobCardPlugin.View
 {

@@ -9,18 +9,15 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Data.Common;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 using DevExpress.Xpf.Editors;
 using DevExpress.Xpf.Core;
 using Dapper;
-using InventoryPlusPlugIn;
 using JobCardPlugin.Data;
 using Newtonsoft.Json;
 

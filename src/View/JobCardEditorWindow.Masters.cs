@@ -16,7 +16,6 @@ using System.Linq;
 using System.Windows;
 using Dapper;
 using DevExpress.Xpf.Editors.Settings;
-using DevExpress.Xpf.Grid;
 
 namespace JobCardPlugin.View
 {

@@ -9,7 +9,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Data;
 using System.Globalization;
 using System.IO;
@@ -23,7 +22,6 @@ using DevExpress.Xpf.Core;
 using JobCardPlugin.Data;
 using DevExpress.Xpf.Grid;
 using DevExpress.Xpf.Editors.Settings;
-using Microsoft.Win32;
 using WinImage = System.Drawing.Image;
 using WinBitmap = System.Drawing.Bitmap;
 using WinGraphics = System.Drawing.Graphics;
