@@ -12,7 +12,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using Windows = System.Windows;
 using System.Windows.Forms;
-using System.Reflection;
 
 /// <summary>
 /// TrayIconManager — tray integration for the InventoryPlus Job Card Management plugin.

@@ -8,12 +8,9 @@
  */
 using System;
 using System.Collections.Generic;
-using System.ComponentModel.Composition;
-using System.Data;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Controls;
-using InventoryPlusPlugIn;
 using JobCardPlugin.Data;
 using Newtonsoft.Json;
 

@@ -4,9 +4,6 @@
  * it to the printer the user picks and reports the outcome in the status text.
  */
 using Dapper;
-using Microsoft.Win32;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Data;

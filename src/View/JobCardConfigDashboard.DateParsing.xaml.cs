@@ -2,20 +2,13 @@
  * These page helpers turn loosely typed values into dates by formatting each value as text and
  * parsing it, substituting the caller's fallback or returning null when that fails.
  */
-using JobCardPlugin.Data;
-using Microsoft.CSharp.RuntimeBinder;
-using Newtonsoft.Json.Linq;
 using System;
 using System.Windows.Controls;
-
 
 namespace JobCardPlugin.View
 {
     public partial class JobCardConfigDashboard : Page
     {
-        
-       
-
         private static DateTime ParseDynamicDate(object raw, DateTime fallback)
         {
             // Convert.ToString and DateTime.TryParse both follow the current culture, so identical

@@ -7,7 +7,6 @@
  * selects, and runs again whenever that selection changes.
  */
 using System;
-using System.Data;
 using System.IO;
 using System.Linq;
 using System.Windows.Controls;

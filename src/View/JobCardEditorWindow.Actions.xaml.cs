@@ -18,8 +18,6 @@ using System.Windows.Controls;
 using Dapper;
 using DevExpress.Xpf.Core;
 using InvPlusDBProvider;
-using JobCardPlugin.Data;
-using Microsoft.Win32;
 
 namespace JobCardPlugin.View
 {

@@ -20,8 +20,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using JobCardPlugin.Data;
 using DevExpress.Xpf.Core;
-using Dapper;
-using Microsoft.Win32;
 
 using WpfMessageBox = System.Windows.MessageBox;
 

@@ -7,7 +7,6 @@
  * UpdateTotalsDisplay, so the shown totals follow the list.
  */
 using System;
-using System.Data.Common;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;

@@ -5,10 +5,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Windows.Controls;
-using Newtonsoft.Json;
-using DevExpress.Xpf.Editors;
-using DevExpress.Xpf.Grid;
 using Dapper;
 
 namespace JobCardPlugin.View

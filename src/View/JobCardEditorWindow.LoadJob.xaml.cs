@@ -9,13 +9,10 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Data.Common;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using System.Windows.Input;
-using DevExpress.Xpf.Editors;
 using DevExpress.Xpf.Core;
 using Dapper;
 using JobCardPlugin.Data;
