@@ -13,12 +13,12 @@ using System.Threading;
 using Windows = System.Windows;
 using System.Windows.Forms;
 
-/// <summary>
-/// TrayIconManager — tray integration for the InventoryPlus Job Card Management plugin.
-/// The icon is derived from the plugin's embedded PNG.
-/// </summary>
 namespace JobCardPlugin
 {
+    /// <summary>
+    /// TrayIconManager — tray integration for the InventoryPlus Job Card Management plugin.
+    /// The icon is derived from the plugin's embedded PNG.
+    /// </summary>
     public class TrayIconManager : IDisposable
     {
         /// <summary>Singleton instance.</summary>

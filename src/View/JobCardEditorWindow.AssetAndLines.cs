@@ -71,7 +71,7 @@ namespace JobCardPlugin.View
             {
                 // Errors are traced and, as with no match, hide the banner and clear the match, so
                 // an earlier asset's customer cannot be auto-filled.
-                Trace.TraceWarning("JobCardEditorWindow.CheckReturningAsset warning: " + ex.Message);
+                Trace.TraceWarning("JobCardEditorWindow.TxtAssetKey_TextChanged warning: " + ex.Message);
                 BorderReturningAsset.Visibility = Visibility.Collapsed;
                 _returningMatch = null;
             }
