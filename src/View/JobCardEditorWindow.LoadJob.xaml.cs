@@ -98,7 +98,7 @@ namespace JobCardPlugin.View
                     // The modifiedOn value is stored in invariant "yyyy-MM-dd HH:mm:ss" form, or
                     // as empty when it is null or does not parse.
                     _expectedUpdatedAt = header.modifiedOn != null &&
-                        DateTime.TryParse(Convert.ToString(header.modifiedOn), out headerUpdatedAt)
+                        DateTime.TryParse(Convert.ToString(header.modifiedOn), CultureInfo.InvariantCulture, DateTimeStyles.None, out headerUpdatedAt)
                         ? headerUpdatedAt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)
                         : string.Empty;
 

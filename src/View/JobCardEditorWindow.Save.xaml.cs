@@ -104,7 +104,7 @@ namespace JobCardPlugin.View
                             string storedModifiedOn = conn.ExecuteScalar<string>(
                                 "SELECT modifiedOn FROM WorkOrder_header WHERE fld1 = @Marker AND Branch_Id = @BranchId AND ref_no = @JobNo AND DATE(ref_dt) = DATE(@OrderDate) LIMIT 1;",
                                 new { Marker = JobCardFieldMap.JobCardMarker, BranchId = _branchId, JobNo = jobNo, OrderDate = orderDateText }, tx);
-                            string current = DateTime.TryParse(storedModifiedOn, out DateTime storedAt)
+                            string current = DateTime.TryParse(storedModifiedOn, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime storedAt)
                                 ? storedAt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)
                                 : string.Empty;
                             if (!string.Equals(current, _expectedUpdatedAt, StringComparison.Ordinal))
